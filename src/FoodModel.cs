@@ -159,7 +159,7 @@ namespace BurgerHouse
             return true;
         }
 
-        private static Vector3 Divide(Vector3 a, Vector3 b) =>
+        internal static Vector3 Divide(Vector3 a, Vector3 b) =>
             new Vector3(b.x != 0 ? a.x / b.x : a.x, b.y != 0 ? a.y / b.y : a.y, b.z != 0 ? a.z / b.z : a.z);
 
         /// <summary>Renders an off-screen copy of the model as the icon, isometric by default.</summary>

@@ -137,19 +137,7 @@ namespace BurgerHouse
             var vendor = UnityEngine.Object.Instantiate(haldor, _blueprintContainer.transform);
             vendor.name = VendorObjectName;
 
-            // The copy isn't networked: strip its ZSync* components and its ZNetView.
-            foreach (var component in vendor.GetComponentsInChildren<Component>(true).Where(c => c && c.GetType().Name.StartsWith("ZSync")))
-            {
-                // DestroyImmediate rather than Destroy: a copy is instantiated from this blueprint
-                // in the same frame, and a deferred destroy would still leave these components on
-                // that copy.
-                UnityEngine.Object.DestroyImmediate(component);
-            }
-
-            foreach (var view in vendor.GetComponentsInChildren<ZNetView>(true))
-            {
-                UnityEngine.Object.DestroyImmediate(view);
-            }
+            StripNetwork(vendor);
 
             // FindHaldor only returns objects that carry a Trader, so this is not null.
             Trader trader = vendor.GetComponentInChildren<Trader>(true);
@@ -161,6 +149,25 @@ namespace BurgerHouse
 
             ApplyTraderSettings(trader);
             return vendor;
+        }
+
+        /// <summary>
+        /// The copy isn't networked: strip its ZSync* components and its ZNetView.
+        /// </summary>
+        internal static void StripNetwork(GameObject copy)
+        {
+            foreach (var component in copy.GetComponentsInChildren<Component>(true).Where(c => c && c.GetType().Name.StartsWith("ZSync")))
+            {
+                // DestroyImmediate rather than Destroy: a copy is instantiated from this blueprint
+                // in the same frame, and a deferred destroy would still leave these components on
+                // that copy.
+                UnityEngine.Object.DestroyImmediate(component);
+            }
+
+            foreach (var view in copy.GetComponentsInChildren<ZNetView>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(view);
+            }
         }
 
         /// <summary>
@@ -323,7 +330,7 @@ namespace BurgerHouse
         /// <summary>
         /// Rounds to two decimals: 2.0468 becomes 2.05.
         /// </summary>
-        private static float Round(float v) => Mathf.Round(v * 100f) / 100f;
+        internal static float Round(float v) => Mathf.Round(v * 100f) / 100f;
 
         /// <summary>
         /// Spawns the vendor and the layout inside every Mistlands harbour when the location wakes up.
