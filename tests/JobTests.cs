@@ -59,6 +59,8 @@ namespace BurgerHouse.Tests
                 Trader vendor = Vendor(harbour);
                 Game.Near(harbour.TransformPoint(new Vector3(2.05f, 1.98f, -16.78f)), vendor.transform.position);
                 Assert.Equal(Mathf.Repeat(harbour.eulerAngles.y + 177.46f, 360f), vendor.transform.eulerAngles.y, 1);
+                Assert.Null(vendor.GetComponentInChildren<ZNetView>(true));
+                Assert.Null(vendor.GetComponentInChildren<ZSyncTransform>(true));
                 Assert.Equal("Burger Master", vendor.m_name);
                 Assert.Equal(new[] { "BH_HoneyOnionRings x5 for 40", "BH_SeekerBurger x1 for 120" },
                     vendor.m_items.Select(i => $"{i.m_prefab.name} x{i.m_stack} for {i.m_price}"));
@@ -84,6 +86,7 @@ namespace BurgerHouse.Tests
                 Game.Near(harbour.transform.TransformPoint(new Vector3(1f, 0f, 4f)), wall.position);
                 Assert.Equal(210f, wall.eulerAngles.y, 1);
                 Assert.Equal(1.5f, wall.lossyScale.x, 3);
+                Assert.Null(wall.GetComponent<ZNetView>());
                 Assert.Contains("unknown prefab 'no_such_piece', skipped", log);
             }
             finally
