@@ -20,23 +20,19 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
+    /// <summary>There is one plug-in here, so the load order needs no dependencies.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public BepInDependency(string dependencyGUID)
         {
-            DependencyGUID = dependencyGUID;
         }
-
-        public string DependencyGUID { get; }
     }
 
     public static class Paths

@@ -136,7 +136,6 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public int m_stack = 1;
         public SharedData m_shared = new SharedData();
 
         [Serializable]

@@ -20,29 +20,21 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
+    /// <summary>Nothing checks it here: there is no network.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness versionStrictness)
         {
-            EnforceModOnClients = level;
-            EnforceSameVersion = versionStrictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 

@@ -13,8 +13,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public class Object
@@ -275,8 +274,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
 
         public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public int GetSiblingIndex() => parent ? parent.children.IndexOf(this) : 0;
 
