@@ -154,8 +154,8 @@ namespace BurgerHouse
             // What's hovered may be a part inside the copy, so walk up to the holder's child.
             GameObject hovered = Player.m_localPlayer ? Player.m_localPlayer.GetHoverObject() : null;
             Transform copy = hovered ? hovered.transform : null;
-            while (copy && copy.parent && !IsLayoutCopy(copy)) { copy = copy.parent; }
-            if (!copy || !IsLayoutCopy(copy))
+            while (copy && !IsLayoutCopy(copy)) { copy = copy.parent; }
+            if (!copy)
             {
                 return "You're not looking at a harbour layout piece.";
             }

@@ -98,10 +98,13 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        /// <summary>What the file held when last read.</summary>
+        private Dictionary<string, string> _saved;
 
         public ConfigFile(string path)
         {
             _path = path;
+            _saved = Read();
         }
 
         /// <summary>Takes the value saved in the file, else the default, and writes the file.</summary>
@@ -109,7 +112,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             _entries.Add(entry);
-            if (Read().TryGetValue(entry.Section + "." + entry.Key, out string saved)) { entry.Text = saved; }
+            if (_saved.TryGetValue(entry.Section + "." + entry.Key, out string saved)) { entry.Text = saved; }
             Save();
             return entry;
         }
@@ -117,10 +120,10 @@ namespace BepInEx.Configuration
         /// <summary>Re-reads the file into the bound entries.</summary>
         public void Reload()
         {
-            Dictionary<string, string> saved = Read();
+            _saved = Read();
             foreach (ConfigEntryBase entry in _entries)
             {
-                if (saved.TryGetValue(entry.Section + "." + entry.Key, out string text)) { entry.Text = text; }
+                if (_saved.TryGetValue(entry.Section + "." + entry.Key, out string text)) { entry.Text = text; }
             }
         }
 
