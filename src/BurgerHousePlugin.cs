@@ -117,7 +117,7 @@ namespace BurgerHouse
             if (!player || !ZoneSystem.instance) { ListLocationsCommand.Print("Load a world first."); return; }
 
             // Only the first argument is used, unlike listlocations, which joins them all.
-            string name = args.Length > 0 ? args[0] : "Mistlands_Harbour1";
+            string name = args.Length > 0 ? args[0] : HarbourDecor.HarbourLocation;
             if (!ZoneSystem.instance.FindClosestLocation(name, player.transform.position, out ZoneSystem.LocationInstance loc))
             {
                 ListLocationsCommand.Print($"No '{name}' found in this world. (Check the name with `listlocations`.)");
