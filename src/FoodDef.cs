@@ -53,8 +53,7 @@ namespace BurgerHouse
         /// <summary>
         /// Invariant culture makes "1.5" parse the same under every system locale.
         /// </summary>
-        private static readonly System.Globalization.CultureInfo Inv =
-        System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         private const string ResourcePrefix = "BurgerHouse.foods.";
 

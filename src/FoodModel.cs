@@ -95,7 +95,7 @@ namespace BurgerHouse
             int meshesTotal = 0;
             foreach (var part in def.Parts)
             {
-                GameObject donor = Jotunn.Managers.PrefabManager.Instance.GetPrefab(part.donor);
+                GameObject donor = PrefabManager.Instance.GetPrefab(part.donor);
                 // An unknown donor is skipped with a warning and the other parts are still built.
                 if (!donor) { warnings.Add($"unknown prefab '{part.donor}'"); continue; }
 
@@ -173,13 +173,13 @@ namespace BurgerHouse
                 var copy = UnityEngine.Object.Instantiate(model.gameObject, staging.transform);
                 copy.transform.localPosition = Vector3.zero;
 
-                var request = new Jotunn.Managers.RenderManager.RenderRequest(staging)
+                var request = new RenderManager.RenderRequest(staging)
                 {
-                    Rotation = rotation ?? Jotunn.Managers.RenderManager.IsometricRotation,
+                    Rotation = rotation ?? RenderManager.IsometricRotation,
                     Width = 128,
                     Height = 128
                 };
-                Sprite sprite = Jotunn.Managers.RenderManager.Instance.Render(request);
+                Sprite sprite = RenderManager.Instance.Render(request);
                 // If rendering fails, the previous icon stays in place.
                 if (sprite) { shared.m_icons = new[] { sprite }; }
                 else { warnings.Add("icon render returned nothing"); }
