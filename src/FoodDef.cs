@@ -107,8 +107,7 @@ namespace BurgerHouse
 
             for (int i = 0; i < lines.Length; i++)
             {
-                string raw = StripComment(lines[i]);
-                string line = raw.Trim();
+                string line = StripComment(lines[i]).Trim();
                 if (line == "") { continue; }
                 // Warnings use 1-based line numbers to match a text editor.
                 string where = $"{id}.txt line {i + 1}";

@@ -145,8 +145,7 @@ namespace BurgerHouse
 
                 // Mesh and materials are shared with the donor, not duplicated.
                 holder.AddComponent<MeshFilter>().sharedMesh = meshFilter.sharedMesh;
-                var filter = holder.AddComponent<MeshRenderer>();
-                filter.sharedMaterials = renderer.sharedMaterials;
+                holder.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
                 copied++;
             }
             return copied;
