@@ -142,17 +142,17 @@ namespace BurgerHouse
                         case "sell": d.Sell = !Regex.IsMatch(value, @"^(no|false|0)$", RegexOptions.IgnoreCase); break;
                         case "price": d.Price = Positive(value); break;
                         case "buy_stack": d.BuyStack = Positive(value); break;
-                        case "health": d.Health = F(value); break;
-                        case "stamina": d.Stamina = F(value); break;
-                        case "eitr": d.Eitr = F(value); break;
-                        case "regen": d.Regen = F(value); break;
-                        case "duration": d.Duration = F(value); break;
-                        case "weight": d.Weight = F(value); break;
+                        case "health": d.Health = ParseFloat(value); break;
+                        case "stamina": d.Stamina = ParseFloat(value); break;
+                        case "eitr": d.Eitr = ParseFloat(value); break;
+                        case "regen": d.Regen = ParseFloat(value); break;
+                        case "duration": d.Duration = ParseFloat(value); break;
+                        case "weight": d.Weight = ParseFloat(value); break;
                         case "max_stack": d.MaxStack = Positive(value); break;
                         case "icon":
                             // A non-number throws FormatException, which is caught below, and
                             // IconRotation stays unchanged.
-                            float[] angles = value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(F).ToArray();
+                            float[] angles = value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseFloat).ToArray();
                             if (angles.Length == 3) { d.IconRotation = Quaternion.Euler(angles[0], angles[1], angles[2]); }
                             else { warnings.Add($"{where}: icon needs 3 numbers (rotX rotY rotZ)"); }
                             break;
@@ -181,7 +181,7 @@ namespace BurgerHouse
             return h < 0 ? line : line.Substring(0, h);
         }
 
-        private static float F(string s) => float.Parse(s, NumberStyles.Float, Inv);
+        private static float ParseFloat(string s) => float.Parse(s, NumberStyles.Float, Inv);
         private static int Positive(string s)
         {
             // Values outside int range throw OverflowException, which Parse reports as "too big".

@@ -100,13 +100,13 @@ namespace BurgerHouse
                 if (!donor) { warnings.Add($"unknown prefab '{part.donor}'"); continue; }
 
                 // Each donor keeps its own position.
-                var donorRoot = new GameObject(part.donor).transform;
-                donorRoot.SetParent(model, false);
-                donorRoot.localPosition = part.pos;
-                donorRoot.localRotation = Quaternion.Euler(part.rot);
-                donorRoot.localScale = part.scale;
+                var partRoot = new GameObject(part.donor).transform;
+                partRoot.SetParent(model, false);
+                partRoot.localPosition = part.pos;
+                partRoot.localRotation = Quaternion.Euler(part.rot);
+                partRoot.localScale = part.scale;
 
-                int copied = CopyVisuals(donor.transform, donorRoot);
+                int copied = CopyVisuals(donor.transform, partRoot);
                 if (copied == 0) { warnings.Add($"'{part.donor}' has no visible meshes"); }
                 meshesTotal += copied;
             }
